@@ -81,9 +81,9 @@ namespace Systray
             }
 
             string path = Directory.GetCurrentDirectory();
-            // Keeps everything up to and including the last backslash, which gives the parent of
-            // the working directory. For example, "C:\A\Tray" becomes "C:\A\".
-            path = path.Substring(0, path.Length - (path.Length - path.LastIndexOf("\\") - 1));
+            // Keeps everything up to and including the last directory separator, which gives the
+            // parent of the working directory. For example, "C:\A\Tray" becomes "C:\A\".
+            path = path.Substring(0, path.Length - (path.Length - path.LastIndexOf(Path.DirectorySeparatorChar) - 1));
 
             if (!File.Exists(path + "\\Wallpaper Animator.exe"))
             {
