@@ -169,16 +169,28 @@ namespace Systray
             switch (e.Mode)
             {
                 case PowerModes.Resume:
+                    bool running = false;
                     foreach (Process proc in Process.GetProcessesByName("Rendering Window Manager"))
                     {
                         proc.Kill();
+                        running = true;
                     }
                     foreach (Process proc in Process.GetProcessesByName("Rendering Window"))
                     {
                         proc.Kill();
                     }
-                    // Waits one second after the kills before relaunching the manager on resume.
+                    // Waits one second after the kills, then relaunches the manager only if one was
+                    // running, so a Stop before the sleep still holds.
                     Thread.Sleep(1000);
+                    if (!running)
+                    {
+                        break;
+                    }
+                    if (!File.Exists("Rendering Window Manager.exe"))
+                    {
+                        MessageBox(new IntPtr(0), "Rendering Window Manager.exe missing", "Error", 0x10);
+                        break;
+                    }
                     Process.Start("Rendering Window Manager.exe");
                     break;
                 case PowerModes.Suspend:

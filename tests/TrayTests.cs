@@ -145,13 +145,26 @@ public class TrayTests : IDisposable
         Icon.Visible = true;
     }
 
+    static void Resume() => typeof(MyCustomApplicationContext).GetMethod("OnPowerChange", BindingFlags.NonPublic | BindingFlags.Static)
+        .Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+
+    // With its file missing from the working directory, resume kills a running manager and only
+    // shows a message; after a Stop, it starts none; a running one is replaced.
     [Fact]
-    public void ResumeReplacesManagerAndKillsRenderWindows()
+    public void ResumeReplacesRunningManagerAndKillsRenderWindows()
     {
-        int old = Run(Manager).Id;
+        Process.Start(Lay(Parent, Manager));
+        Wait(() => Running(Manager).Length > 0);
+        Resume();
+        Wait(() => Running(Manager).Length == 0);
+        Assert.Empty(Running(Manager));
+        string manager = Lay(app, Manager);
+        Resume();
+        Thread.Sleep(500);
+        Assert.Empty(Running(Manager));
+        int old = Process.Start(manager).Id;
         Run(Window);
-        typeof(MyCustomApplicationContext).GetMethod("OnPowerChange", BindingFlags.NonPublic | BindingFlags.Static)
-            .Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
+        Resume();
         Wait(() => Running(Manager).Length > 0);
         Assert.NotEqual(old, Assert.Single(Running(Manager)).Id);
         Assert.Empty(Running(Window));
