@@ -53,8 +53,17 @@ namespace Systray
             trayIcon.Click += new EventHandler(OnClick);
 
             // One shared byte named "Status" holds the play/pause flag, and it starts as true.
-            // CreateNew throws if a mapping with this name already exists.
-            mmf = MemoryMappedFile.CreateNew("Status", 1);
+            // CreateNew throws if a mapping with this name already exists, as when another copy of
+            // the tray runs; this copy then hides its icon and exits.
+            try
+            {
+                mmf = MemoryMappedFile.CreateNew("Status", 1);
+            }
+            catch (IOException)
+            {
+                trayIcon.Visible = false;
+                Environment.Exit(0);
+            }
             accessor = mmf.CreateViewAccessor();
             accessor.Write(0, true);
 
