@@ -10,7 +10,7 @@ using Microsoft.Win32;
 using Systray;
 using Xunit;
 
-// The tests share one context: a second one could not create the "Status" map again. Each test runs
+// The tests share one context: a second one would find the "Status" map and end the process. Each test runs
 // in a scratch folder laid out like the real one (the render manager in the working directory, the
 // main app in its parent), with copies of the host stand-in that stubs/build.sh put in the build folder.
 public class TrayTests : IDisposable
