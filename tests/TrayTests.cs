@@ -60,9 +60,9 @@ public class TrayTests : IDisposable
         return path;
     }
 
-    Process Run(string name)
+    Process Run(string name, string folder = null)
     {
-        Process process = Process.Start(Lay(app, name));
+        Process process = Process.Start(Lay(folder ?? app, name));
         Wait(() => Running(name).Length > 0);
         return process;
     }
@@ -149,24 +149,24 @@ public class TrayTests : IDisposable
         .Invoke(null, new object[] { null, new PowerModeChangedEventArgs(PowerModes.Resume) });
 
     // With its file missing from the working directory, resume kills a running manager and only
-    // shows a message; after a Stop, it starts none; a running one is replaced.
+    // shows a message; a running one is replaced; after a Stop, it starts none.
     [Fact]
     public void ResumeReplacesRunningManagerAndKillsRenderWindows()
     {
-        Process.Start(Lay(Parent, Manager));
-        Wait(() => Running(Manager).Length > 0);
+        Run(Manager, Parent);
         Resume();
         Wait(() => Running(Manager).Length == 0);
         Assert.Empty(Running(Manager));
-        string manager = Lay(app, Manager);
-        Resume();
-        Thread.Sleep(500);
-        Assert.Empty(Running(Manager));
-        int old = Process.Start(manager).Id;
+        int old = Run(Manager).Id;
         Run(Window);
         Resume();
         Wait(() => Running(Manager).Length > 0);
         Assert.NotEqual(old, Assert.Single(Running(Manager)).Id);
         Assert.Empty(Running(Window));
+        Click(1);
+        Wait(() => Running(Manager).Length == 0);
+        Resume();
+        Thread.Sleep(500);
+        Assert.Empty(Running(Manager));
     }
 }
