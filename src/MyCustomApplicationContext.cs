@@ -96,7 +96,7 @@ namespace Systray
 
             if (!File.Exists(path + "\\Wallpaper Animator.exe"))
             {
-                MessageBox(new IntPtr(0), "Wallpaper Animator.exe couldn't be found", "Error", 0x10);
+                MessageBox(IntPtr.Zero, "Wallpaper Animator.exe couldn't be found", "Error", 0x10);
                 return;
             }
 
@@ -117,7 +117,7 @@ namespace Systray
             // the main app.
             if (!File.Exists("Rendering Window Manager.exe"))
             {
-                MessageBox(new IntPtr(0), "Rendering Window Manager.exe missing", "Error", 0x10);
+                MessageBox(IntPtr.Zero, "Rendering Window Manager.exe missing", "Error", 0x10);
                 return;
             }
             Process.Start("Rendering Window Manager.exe");
@@ -197,7 +197,7 @@ namespace Systray
                     }
                     if (!File.Exists("Rendering Window Manager.exe"))
                     {
-                        MessageBox(new IntPtr(0), "Rendering Window Manager.exe missing", "Error", 0x10);
+                        MessageBox(IntPtr.Zero, "Rendering Window Manager.exe missing", "Error", 0x10);
                         break;
                     }
                     Process.Start("Rendering Window Manager.exe");
@@ -228,7 +228,7 @@ namespace Systray
                 }
                 catch (FileNotFoundException)
                 {
-                    MessageBox(new IntPtr(0), "Not found\nlog screen " + i, "Debug", 0);
+                    MessageBox(IntPtr.Zero, "Not found\nlog screen " + i, "Debug", 0);
                 }
 
             }
