@@ -106,7 +106,7 @@ namespace Systray
             p.Start();
         }
 
-        private void Start(object sender, EventArgs e)
+        private static void Start(object sender, EventArgs e)
         {
             // Running the manager only when none exists keeps Start from creating a second copy.
             if (Process.GetProcessesByName("Rendering Window Manager").Length > 0)
@@ -188,19 +188,13 @@ namespace Systray
                     {
                         proc.Kill();
                     }
-                    // Waits one second after the kills, then relaunches the manager only if one was
-                    // running, so a Stop before the sleep still holds.
+                    // Waits one second after the kills, then relaunches the manager through Start only if
+                    // one was running, so a Stop before the sleep still holds.
                     Thread.Sleep(1000);
-                    if (!running)
+                    if (running)
                     {
-                        break;
+                        Start(null, EventArgs.Empty);
                     }
-                    if (!File.Exists("Rendering Window Manager.exe"))
-                    {
-                        MessageBox(IntPtr.Zero, "Rendering Window Manager.exe missing", "Error", 0x10);
-                        break;
-                    }
-                    Process.Start("Rendering Window Manager.exe");
                     break;
                 case PowerModes.Suspend:
 
